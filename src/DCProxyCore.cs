@@ -50,6 +50,24 @@ namespace DCProxyLib
             private set { this.limitUpload = value; }
         }
 
+        public int ProxyPort
+        {
+            get { return this.proxyPort; }
+            set { this.proxyPort = value; }
+        }
+
+        public string RemoteHub
+        {
+            get { return this.remoteHub; }
+            set { this.remoteHub = value; }
+        }
+
+        public int RemoteHubPort
+        {
+            get { return this.remoteHubPort; }
+            set { this.remoteHubPort = value; }
+        }
+
         public DCProxyCore()
         {
             LimitDownload = 8 * 1024;

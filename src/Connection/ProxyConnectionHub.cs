@@ -327,7 +327,7 @@ namespace DCProxyLib
                                         this.Parent.RemoteHubHostname = pair[0];
                                         this.Parent.RemoteHubPort = pair.Length > 1 ? int.Parse( pair[1] ) : 411;
                                         command = null;
-                                        hub.Client.Close();
+                                        hub.Client.Disconnect( false );
                                         break;
 
                                     // Rewrite ConnectToMe
@@ -349,7 +349,10 @@ namespace DCProxyLib
                                                 )
                                             );
 
-                                            command.Arguments[2] = listener.LocalEndpoint.ToString();
+                                            command.Arguments[2] = new IPEndPoint(
+                                                ((IPEndPoint)hub.Client.LocalEndPoint).Address,
+                                                ((IPEndPoint)listener.LocalEndpoint).Port
+                                            ).ToString();
                                         }
                                         catch( SocketException ex )
                                         {
@@ -575,7 +578,7 @@ namespace DCProxyLib
             }
 
             // Stop server listeners
-            foreach( TcpListener listener in listeners )
+            foreach( TcpListener listener in new List<TcpListener>( listeners ) )
             {
                 listener.Stop();
             }

@@ -261,7 +261,7 @@ namespace DCProxyLib.Protocol
                         break;
                     case DCStreamCommandType.Notice:
                     case DCStreamCommandType.Data:
-                        length = arguments[0].Length;
+                        length = ToRawString().Length;
                         break;
                 }
 

@@ -191,7 +191,7 @@ namespace DCProxyLib
 
                                         default:
                                             Debug.WriteLine(tag + ":>> Unknown " + packet.Type + " >> " + packet);
-                                            clientStream.WriteCommand(new DCStreamCommand(DCStreamCommandType.MainchatText, new string[] { "DCP(C2C,>>,WARNING): Unrecognised command " + packet }));
+                                            clientStream.WriteCommand(new DCStreamCommand(DCStreamCommandType.Notice, new string[] { "DCP(C2C,>>,WARNING): Unrecognised command " + packet }));
                                             break;
                                     }
                             
@@ -218,6 +218,7 @@ namespace DCProxyLib
                                             Name = packet.Arguments[2];
                                             break;
 
+                                        case "MyNick":
                                         case "Lock":
                                         case "Supports":
                                         case "Direction":
@@ -235,7 +236,7 @@ namespace DCProxyLib
 
                                         default:
                                             Debug.WriteLine(tag + ":<< Unknown " + packet.Type + " << " + packet);
-                                            clientStream.WriteCommand(new DCStreamCommand(DCStreamCommandType.MainchatText, new string[] { "DCP(C2C,<<,WARNING): Unrecognised command " + packet }));
+                                            clientStream.WriteCommand(new DCStreamCommand(DCStreamCommandType.Notice, new string[] { "DCP(C2C,<<,WARNING): Unrecognised command " + packet }));
                                             break;
                                     }
                             
