@@ -47,6 +47,8 @@ namespace DCProxyLib.Tests
                 Assert.True(Session.Closed(s.Client));
                 s.Core.Start();
                 Assert.True(s.Core.Running);
+                s.Client = Session.Connect(Session.ProxyPort);
+                s.Hub = Session.Accept(s.HubListener);
             }
         }
     }
