@@ -88,7 +88,7 @@ namespace DCProxyLib.Tests
         public static bool Closed(TcpClient c)
         {
             try { return c.Client.Receive(new byte[1]) == 0; }
-            catch (SocketException) { return true; }
+            catch (SocketException e) { return e.SocketErrorCode == SocketError.ConnectionReset; }
         }
 
         public static void WaitUntil(Func<bool> condition)
