@@ -95,6 +95,7 @@ namespace DCProxyLib.Tests
                 TcpClient peer = Session.Connect(Session.PeerPort);
                 Session.Send(peer, "$MyNick mallory|$Lock EXTENDEDPROTOCOLm Pk=m|");
                 Assert.True(Session.Closed(peer));
+                Session.WaitUntil(() => s.Objects("removed", ProxyObjectFlags.IsClient).Length == 1);
             }
         }
 
