@@ -1,6 +1,5 @@
 using System.Linq;
 using DCProxyLib;
-using DCProxyLib.Protocol;
 using Xunit;
 
 namespace DCProxyLib.Tests
