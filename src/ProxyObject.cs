@@ -206,7 +206,7 @@ namespace DCProxyLib
                     newHub.ProxyObjectUpdated += OnProxyObjectUpdated;
                     newHub.ProxyObjectRemoved += OnProxyObjectRemoved;
                     newHub.Start();
-                    hubs.Add(newHub);
+                    lock (hubs) hubs.Add(newHub);
                 }
             }
             catch (SocketException)
@@ -228,7 +228,8 @@ namespace DCProxyLib
             this.OnProxyObjectRemoved();
 
             // Stop and remove hubs.
-            IEnumerable<ProxyConnectionHub> hubsClone = new List<ProxyConnectionHub>(hubs);
+            IEnumerable<ProxyConnectionHub> hubsClone;
+            lock (hubs) hubsClone = new List<ProxyConnectionHub>(hubs);
             foreach (ProxyConnectionHub hub in hubsClone)
             {
                 hub.Stop();
@@ -270,16 +271,18 @@ namespace DCProxyLib
             bandwidthResidualUp += (this.LimitUpload * elapsed.TotalSeconds);
             int numBandwidthlessDown = 0;
             int numBandwidthlessUp = 0;
-            foreach (ProxyObject pobject in pobjects)
+            ProxyObject[] pobjectsCopy;
+            lock (pobjects) pobjectsCopy = pobjects.ToArray();
+            foreach (ProxyObject pobject in pobjectsCopy)
             {
                 ProxyObject proxyObject = (ProxyObject)pobject;
 
                 if (proxyObject.TransferedQuotaDown < 0) numBandwidthlessDown++;
                 if (proxyObject.TransferedQuotaUp < 0) numBandwidthlessUp++;
             }
-            int allotedDown = (int)Math.Floor(bandwidthResidualDown / numBandwidthlessDown);
-            int allotedUp = (int)Math.Floor(bandwidthResidualUp / numBandwidthlessUp);
-            foreach (ProxyObject pobject in pobjects)
+            int allotedDown = numBandwidthlessDown > 0 ? (int)Math.Floor(bandwidthResidualDown / numBandwidthlessDown) : 0;
+            int allotedUp = numBandwidthlessUp > 0 ? (int)Math.Floor(bandwidthResidualUp / numBandwidthlessUp) : 0;
+            foreach (ProxyObject pobject in pobjectsCopy)
             {
                 ProxyObject proxyObject = (ProxyObject)pobject;
 
@@ -288,6 +291,9 @@ namespace DCProxyLib
             }
             bandwidthResidualDown -= (allotedDown * numBandwidthlessDown);
             bandwidthResidualUp -= (allotedUp * numBandwidthlessUp);
+            // Bandwidth that nobody waited for is not saved up for a later burst.
+            if (numBandwidthlessDown == 0) bandwidthResidualDown = 0;
+            if (numBandwidthlessUp == 0) bandwidthResidualUp = 0;
 
             lock (threads) threads.Remove(Thread.CurrentThread);
         }
@@ -309,7 +315,7 @@ namespace DCProxyLib
 
         private void OnProxyObjectAdded(object sender, ProxyObjectEventArgs e)
         {
-            pobjects.Add(e.Object);
+            lock (pobjects) pobjects.Add(e.Object);
             if (ProxyObjectAdded != null)
             {
                 ProxyObjectAdded(sender, e);
@@ -326,10 +332,13 @@ namespace DCProxyLib
 
         private void OnProxyObjectRemoved(object sender, ProxyObjectEventArgs e)
         {
-            pobjects.Remove(e.Object);
-            if (e.Object is ProxyConnectionHub && hubs.Contains((ProxyConnectionHub)e.Object))
+            lock (pobjects) pobjects.Remove(e.Object);
+            lock (hubs)
             {
-                hubs.Remove((ProxyConnectionHub)e.Object);
+                if (e.Object is ProxyConnectionHub && hubs.Contains((ProxyConnectionHub)e.Object))
+                {
+                    hubs.Remove((ProxyConnectionHub)e.Object);
+                }
             }
             if (ProxyObjectRemoved != null)
             {

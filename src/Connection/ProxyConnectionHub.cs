@@ -147,6 +147,7 @@ namespace DCProxyLib
             TcpClient hub                           = (TcpClient) obj;
             TcpListener listener                    = null;
             UdpClient udp                           = null;
+            List<KeyValuePair<UdpClient, IPEndPoint>> udpClients = null;
             TcpClient realhub                       = null;
             byte[] buffer                           = new byte[102400];
             string name                             = "ProxyConnectionHub<" + hub.Client.RemoteEndPoint + "|" + this.Name + ">";
@@ -175,7 +176,7 @@ namespace DCProxyLib
 
                 // Listen for searches
                 bool udpInit = false;
-                List<KeyValuePair<UdpClient, IPEndPoint>> udpClients = new List<KeyValuePair<UdpClient, IPEndPoint>>();
+                udpClients = new List<KeyValuePair<UdpClient, IPEndPoint>>();
                 Thread searchListener = new Thread( SearchListener );
                 searchListener.Name = name + ":SearchListener";
                 searchListener.Start( udpClients );
@@ -233,11 +234,23 @@ namespace DCProxyLib
                                             ) );
                                             command = null;
                                         }
+                                        catch( FormatException )
+                                        {
+                                            Debug.WriteLine( name + ":>> invalid port for " + command.Type + " >> " + command );
+                                            hubStream.WriteCommand( new Protocol.DCStreamCommand(
+                                                Protocol.DCStreamCommandType.Notice, new string[] { "DCP(>>,WARNING): Invalid argument 'port' for " + command }
+                                            ) );
+                                            command = null;
+                                        }
                                         break;
 
                                     // Rewrite Search
                                     case "Search":
                                         Debug.Assert( !command.Arguments[1].StartsWith( "hub:", StringComparison.OrdinalIgnoreCase ) );
+
+                                        // Passive searches are forwarded unchanged
+                                        if( command.Arguments[1].StartsWith( "hub:", StringComparison.OrdinalIgnoreCase ) )
+                                            break;
 
                                         pair = command.Arguments[1].Split( ':' );
                                         if( !udpInit )
@@ -325,7 +338,7 @@ namespace DCProxyLib
                                     case "ForceMove":
                                         string [] pair = command.Arguments[1].Split( ':' );
                                         this.Parent.RemoteHubHostname = pair[0];
-                                        this.Parent.RemoteHubPort = pair.Length > 1 ? int.Parse( pair[1] ) : 411;
+                                        this.Parent.RemoteHubPort = pair.Length > 1 && int.TryParse( pair[1], out int port ) ? port : 411;
                                         command = null;
                                         hub.Client.Disconnect( false );
                                         break;
@@ -359,6 +372,14 @@ namespace DCProxyLib
                                             Debug.WriteLine( name + ":<< Socket exception: " + ex );
                                             hubStream.WriteCommand( new Protocol.DCStreamCommand(
                                                 Protocol.DCStreamCommandType.Notice, new string[] { "DCP(<<,WARNING): Socket exception '" + ex.Message + "' for " + command }
+                                            ) );
+                                            command = null;
+                                        }
+                                        catch( FormatException )
+                                        {
+                                            Debug.WriteLine( name + ":<< invalid port for " + command.Type + " << " + command );
+                                            hubStream.WriteCommand( new Protocol.DCStreamCommand(
+                                                Protocol.DCStreamCommandType.Notice, new string[] { "DCP(<<,WARNING): Invalid argument 'port' for " + command }
                                             ) );
                                             command = null;
                                         }
@@ -399,6 +420,7 @@ namespace DCProxyLib
                                                 Protocol.DCStreamCommandType.Notice, new string[] { "DCP(<<,WARNING): Socket exception '" + ex.Message + "' for " + command }
                                             ) );
                                             command = null;
+                                            udpClient.Close();
                                         }
                                         catch( ArgumentOutOfRangeException ex )
                                         {
@@ -407,6 +429,16 @@ namespace DCProxyLib
                                                 Protocol.DCStreamCommandType.Notice, new string[] { "DCP(<<,WARNING): Invalid argument '" + ex.ParamName + "' for " + command }
                                             ) );
                                             command = null;
+                                            udpClient.Close();
+                                        }
+                                        catch( FormatException )
+                                        {
+                                            Debug.WriteLine( name + ":<< invalid port for " + command.Type + " << " + command );
+                                            hubStream.WriteCommand( new Protocol.DCStreamCommand(
+                                                Protocol.DCStreamCommandType.Notice, new string[] { "DCP(<<,WARNING): Invalid argument 'port' for " + command }
+                                            ) );
+                                            command = null;
+                                            udpClient.Close();
                                         }
         
                                         break;
@@ -467,6 +499,11 @@ namespace DCProxyLib
                 if( udp != null )
                     udp.Close();
 
+                // Close the sockets rather than the UdpClients: the search listener polls them until Stop aborts it
+                if( udpClients != null )
+                    foreach( KeyValuePair<UdpClient, IPEndPoint> p in udpClients )
+                        p.Key.Client.Close();
+
                 // Fail safe: Stop the listener
                 if( listener != null )
                     listener.Server.Close();
@@ -478,6 +515,11 @@ namespace DCProxyLib
                 if( hub != null && hub.Client.Connected )
                     hub.Client.Disconnect( false );
 
+                if( realhub != null )
+                    realhub.Close();
+
+                if( hub != null )
+                    hub.Close();
             }
 
             threads.Remove( Thread.CurrentThread );
@@ -507,7 +549,7 @@ namespace DCProxyLib
                     pc.ProxyObjectUpdated   += new EventHandler<ProxyObjectEventArgs>( this.OnProxyObjectUpdated );
                     pc.ProxyObjectRemoved   += new EventHandler<ProxyObjectEventArgs>( this.OnProxyObjectRemoved );
                     pc.Start();
-                    this.clients.Add( pc );
+                    lock( this.clients ) this.clients.Add( pc );
                 }
             }
             catch( SocketException )
@@ -571,7 +613,8 @@ namespace DCProxyLib
             OnProxyObjectRemoved();
 
             // Make a copy of the list because when we Dispose it will try and remove itself from the original list
-            List<ProxyConnectionClient> clientsCopy = new List<ProxyConnectionClient>( this.clients );
+            List<ProxyConnectionClient> clientsCopy;
+            lock( this.clients ) clientsCopy = new List<ProxyConnectionClient>( this.clients );
             foreach( ProxyConnectionClient pc in clientsCopy )
             {
                 pc.Stop();
@@ -645,8 +688,9 @@ namespace DCProxyLib
         /// </summary>
         private void OnProxyObjectRemoved( object sender, ProxyObjectEventArgs e )
         {
-            if( e.Object is ProxyConnectionClient && this.clients.Contains( (ProxyConnectionClient)e.Object ) )
-                this.clients.Remove( (ProxyConnectionClient)e.Object );
+            lock( this.clients )
+                if( e.Object is ProxyConnectionClient && this.clients.Contains( (ProxyConnectionClient)e.Object ) )
+                    this.clients.Remove( (ProxyConnectionClient)e.Object );
 
             if( this.m_ProxyObjectRemoved != null )
                 this.m_ProxyObjectRemoved( sender, e );

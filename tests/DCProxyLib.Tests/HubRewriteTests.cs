@@ -64,7 +64,7 @@ namespace DCProxyLib.Tests
         }
 
         [Fact]
-        public void ClientsActiveSearchGetsResultsThroughThePublicUdpPort()
+        public void ClientsActiveSearchGetsResultsThroughThePublicUdpPortAndPassiveOnesPassUnchanged()
         {
             using (Session s = new Session())
             using (UdpClient client = Udp())
@@ -74,6 +74,9 @@ namespace DCProxyLib.Tests
                 Session.Expect(s.Hub, "$Search 127.0.0.1:" + Session.PeerPort + " F?T?0?1?foo|");
                 Send(peer, "$SR bob foo\u00051 1/1\u0005Test (127.0.0.1:1)|", Session.PeerPort);
                 Assert.Equal("$SR bob foo\u00051 1/1\u0005Test (127.0.0.1:1)|", Receive(client));
+
+                Session.Send(s.Client, "$Search Hub:alice F?T?0?1?foo|");
+                Session.Expect(s.Hub, "$Search Hub:alice F?T?0?1?foo|");
             }
         }
 
@@ -95,6 +98,19 @@ namespace DCProxyLib.Tests
 
                 Session.Send(s.Hub, "$Search Hub:bob F?T?0?1?bar|");
                 Session.Expect(s.Client, "$Search Hub:bob F?T?0?1?bar|");
+
+                // The session's end closes the search's UDP relay.
+                ProxyObject hub = s.Objects("added", ProxyObjectFlags.IsHub).Single();
+                s.Client.Close();
+                Session.WaitUntil(() => s.Objects("removed", ProxyObjectFlags.IsHub).Contains(hub));
+                using (UdpClient probe = Udp())
+                {
+                    probe.Connect("127.0.0.1", int.Parse(port));
+                    probe.Send(new byte[1], 1);
+                    IPEndPoint from = null;
+                    SocketException refused = Assert.Throws<SocketException>(() => probe.Receive(ref from));
+                    Assert.Equal(SocketError.ConnectionRefused, refused.SocketErrorCode);
+                }
             }
         }
 
@@ -126,16 +142,30 @@ namespace DCProxyLib.Tests
                 Session.Send(s.Hub, "$Lock a Pk=b|");
                 Session.Expect(s.Client, "$Lock a Pk=b|");
                 newHub.Stop();
+
+                // A port that is no number moves the proxy to the named host's default port.
+                Session.Send(s.Hub, "$ForceMove 127.0.0.1:abc|");
+                Assert.True(Session.Closed(s.Client));
+                Assert.Equal(411, ((ProxyConnectionHub)s.Objects("added", ProxyObjectFlags.IsHub)[0]).Parent.RemoteHubPort);
             }
         }
 
         [Fact]
-        public void HubsSearchWithABadPortIsDroppedWithAWarning()
+        public void BadPortsAreDroppedWithAWarning()
         {
             using (Session s = new Session())
             {
                 Session.Send(s.Hub, "$Search 127.0.0.1:70000 F?T?0?1?bar|<bob> hi|");
                 Session.Expect(s.Client, "*** DCP(<<,WARNING): Invalid argument 'port' for &#36;Search 127.0.0.1:70000 F?T?0?1?bar&#124;|<bob> hi|");
+                Session.Send(s.Hub, "$Search 127.0.0.1:abc F?T?0?1?bar|");
+                Session.Expect(s.Client, "*** DCP(<<,WARNING): Invalid argument 'port' for &#36;Search 127.0.0.1:abc F?T?0?1?bar&#124;|");
+
+                // A TLS peer port, which the relay cannot carry.
+                Session.Send(s.Hub, "$ConnectToMe alice 127.0.0.1:7777S|");
+                Session.Expect(s.Client, "*** DCP(<<,WARNING): Invalid argument 'port' for &#36;ConnectToMe alice 127.0.0.1:7777S&#124;|");
+                Session.Send(s.Client, "$ConnectToMe bob 127.0.0.1:6666S|<alice> hi|");
+                Session.Expect(s.Client, "*** DCP(>>,WARNING): Invalid argument 'port' for &#36;ConnectToMe bob 127.0.0.1:6666S&#124;|");
+                Session.Expect(s.Hub, "<alice> hi|");
             }
         }
     }

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using DCProxyLib;
 using Xunit;
@@ -96,6 +97,11 @@ namespace DCProxyLib.Tests
                 Session.Send(peer, "$MyNick mallory|$Lock EXTENDEDPROTOCOLm Pk=m|");
                 Assert.True(Session.Closed(peer));
                 Session.WaitUntil(() => s.Objects("removed", ProxyObjectFlags.IsClient).Length == 1);
+
+                TcpClient nameless = Session.Connect(Session.PeerPort);
+                Session.Send(nameless, "$MyNick|");
+                Assert.True(Session.Closed(nameless));
+                Session.WaitUntil(() => s.Objects("removed", ProxyObjectFlags.IsClient).Length == 2);
             }
         }
 
@@ -126,7 +132,8 @@ namespace DCProxyLib.Tests
                 TcpClient client, peer;
                 Outgoing(s, peers, out client, out peer);
 
-                // Four seconds' worth each way: at least two of them must pass.
+                // Four seconds' worth each way: at least two of them must pass, even after idle time.
+                Thread.Sleep(3000);
                 string block = "$ADCSND file f 0 32768|" + new string('x', 4 * s.Core.LimitDownload);
                 Stopwatch watch = Stopwatch.StartNew();
                 Session.Send(peer, block);

@@ -89,7 +89,7 @@ namespace DCProxyLib
                         if(packet.Type == DCStreamCommandType.Command && packet.Arguments[0] == "MyNick")
                         {
                             // Figure out if there's a match
-                            if(Parent.PendingClients.ContainsKey(packet.Arguments[1]) == false)
+                            if(packet.Arguments.Length < 2 || Parent.PendingClients.ContainsKey(packet.Arguments[1]) == false)
                             {
                                 // I've no idea, drop the connection
                                 eClient.Client.Disconnect(false);
@@ -261,6 +261,8 @@ namespace DCProxyLib
             {
                 if(oClient != null && oClient.Client.Connected) oClient.Client.Disconnect(false);
                 if(eClient != null && eClient.Client.Connected) eClient.Client.Disconnect(false);
+                if(oClient != null) oClient.Close();
+                if(eClient != null) eClient.Close();
             }
             connectionThread = null;
             Stop();
