@@ -275,19 +275,15 @@ namespace DCProxyLib
             lock (pobjects) pobjectsCopy = pobjects.ToArray();
             foreach (ProxyObject pobject in pobjectsCopy)
             {
-                ProxyObject proxyObject = (ProxyObject)pobject;
-
-                if (proxyObject.TransferedQuotaDown < 0) numBandwidthlessDown++;
-                if (proxyObject.TransferedQuotaUp < 0) numBandwidthlessUp++;
+                if (pobject.TransferedQuotaDown < 0) numBandwidthlessDown++;
+                if (pobject.TransferedQuotaUp < 0) numBandwidthlessUp++;
             }
             int allotedDown = numBandwidthlessDown > 0 ? (int)Math.Floor(bandwidthResidualDown / numBandwidthlessDown) : 0;
             int allotedUp = numBandwidthlessUp > 0 ? (int)Math.Floor(bandwidthResidualUp / numBandwidthlessUp) : 0;
             foreach (ProxyObject pobject in pobjectsCopy)
             {
-                ProxyObject proxyObject = (ProxyObject)pobject;
-
-                if (proxyObject.TransferedQuotaDown < 0) proxyObject.TransferedQuotaDown += allotedDown;
-                if (proxyObject.TransferedQuotaUp < 0) proxyObject.TransferedQuotaUp += allotedUp;
+                if (pobject.TransferedQuotaDown < 0) pobject.TransferedQuotaDown += allotedDown;
+                if (pobject.TransferedQuotaUp < 0) pobject.TransferedQuotaUp += allotedUp;
             }
             bandwidthResidualDown -= (allotedDown * numBandwidthlessDown);
             bandwidthResidualUp -= (allotedUp * numBandwidthlessUp);

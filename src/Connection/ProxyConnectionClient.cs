@@ -68,7 +68,6 @@ namespace DCProxyLib
         {
             TcpClient eClient = (TcpClient)obj;
             TcpClient oClient = null;
-            byte[] buf = new byte[100 * 1024];
             string tag = "ProxyConnectionClient<" + Name + ">";
 
             Debug.WriteLine(tag + ":Connected(" + eClient.Client.LocalEndPoint + " <--> " + eClient.Client.RemoteEndPoint + ")");
@@ -125,10 +124,9 @@ namespace DCProxyLib
                                 // Send packets to remote host
                                 foreach(DCStreamCommand eachPacket in packets)
                                 {
-                                    DCStreamCommand newPacket = eachPacket;
                                     Debug.WriteLine(tag + ":<< " + packet);
-                                    eStream.WriteCommand(newPacket);
-                                    ChargeTransferedDown(newPacket.Length);
+                                    eStream.WriteCommand(eachPacket);
+                                    ChargeTransferedDown(eachPacket.Length);
                                 }
                             }
                             else
@@ -136,10 +134,9 @@ namespace DCProxyLib
                                 // Send packets to remote peer
                                 foreach(DCStreamCommand eachPacket in packets)
                                 {
-                                    DCStreamCommand newPacket = eachPacket;
                                     Debug.WriteLine(tag + ":>> " + packet);
-                                    oStream.WriteCommand(newPacket);
-                                    ChargeTransferedUp(newPacket.Length);
+                                    oStream.WriteCommand(eachPacket);
+                                    ChargeTransferedUp(eachPacket.Length);
                                 }
                             }
 
@@ -271,8 +268,6 @@ namespace DCProxyLib
         public void Stop()
         {
             Debug.Assert(running);
-
-            string tag = "ProxyConnectionClient<" + Name + ">";
 
             // Unhook hub
             OnProxyObjectRemoved();

@@ -149,17 +149,13 @@ namespace DCProxyLib
             UdpClient udp                           = null;
             List<KeyValuePair<UdpClient, IPEndPoint>> udpClients = null;
             TcpClient realhub                       = null;
-            byte[] buffer                           = new byte[102400];
             string name                             = "ProxyConnectionHub<" + hub.Client.RemoteEndPoint + "|" + this.Name + ">";
-            IPAddress localHubAddress;
             Debug.WriteLine( name + ":Connected(" + hub.Client.LocalEndPoint + " <--> " + hub.Client.RemoteEndPoint + ")" );
             try
             {
                 // Connect to hub
                 realhub = new TcpClient( this.Parent.RemoteHubHostname, this.Parent.RemoteHubPort );
                 Debug.WriteLine( name + ":Connected(" + realhub.Client.LocalEndPoint + " <--> " + realhub.Client.RemoteEndPoint + ")" );
-
-                localHubAddress = ((IPEndPoint)realhub.Client.LocalEndPoint).Address;
 
                 // Wrap both clients
                 Protocol.DCStream hubStream = new Protocol.DCStream( hub.Client );
@@ -609,7 +605,6 @@ namespace DCProxyLib
         public void Stop()
         {
             Debug.Assert( running );
-            string name = "ProxyConnectionHub<" + this.Name + ">";
             OnProxyObjectRemoved();
 
             // Make a copy of the list because when we Dispose it will try and remove itself from the original list
