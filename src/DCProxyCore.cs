@@ -130,12 +130,12 @@ namespace DCProxyLib
 
     public class ProxyObjectEventArgs : EventArgs
     {
-        private ProxyObject sender;
+        private ProxyObject proxyObject;
 
         public ProxyObject Object
         {
-            get { return sender; }
-            private set { sender = value; }
+            get { return proxyObject; }
+            private set { proxyObject = value; }
         }
 
         public ProxyObjectEventArgs(ProxyObject obj)
